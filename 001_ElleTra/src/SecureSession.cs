@@ -49,7 +49,7 @@ public sealed class SecureSession : IDisposable
         return packet;
     }
 
-    public (byte Kind, byte[] Data) Unprotect(byte[] packet)
+    public (byte Type, byte[] Payload) Unprotect(byte[] packet)
     {
         if (receiveKey is null || packet.Length < 37) throw new CryptographicException();
         var counter = BinaryPrimitives.ReadUInt64BigEndian(packet);
