@@ -25,8 +25,8 @@ static class Desktop
   var scale=Math.Min(1.0,Math.Min(2000.0/bounds.Width,1200.0/bounds.Height));
   using var screen=new Bitmap(bounds.Width,bounds.Height);
   using(var g=Graphics.FromImage(screen))g.CopyFromScreen(bounds.Location,Point.Empty,bounds.Size);
-  using var frame=new Bitmap(screen,Math.Max(1,(int)(bounds.Width*scale)),Math.Max(1,(int)(bounds.Height*scale)));
-  using var ms=new MemoryStream();frame.Save(ms,ImageFormat.Jpeg);return ms.ToArray();
+  using var scaled=scale<1?new Bitmap(screen,Math.Max(1,(int)(bounds.Width*scale)),Math.Max(1,(int)(bounds.Height*scale))):null;
+  using var ms=new MemoryStream();(scaled??screen).Save(ms,ImageFormat.Jpeg);return ms.ToArray();
  }
  public static void Apply(RemoteInput input,Rectangle bounds)
  {
