@@ -84,7 +84,7 @@ sealed class MainWindow : Form
    var origin=Origin();host=receiving;
    receive.Enabled=connect.Enabled=false;server.Enabled=false;monitor.Enabled=false;stop.Enabled=true;
    lifetime=new CancellationTokenSource();var ct=lifetime.Token;crypto=new SecureSession();
-   var socket=new ClientWebSocket();
+   var socket=new ClientWebSocket();wire=new Wire(socket);
    if(!host)
    {
     // The code is checked after NormalizeSecret, so separators typed by the customer are allowed
@@ -98,7 +98,7 @@ sealed class MainWindow : Form
     var body=await response.Content.ReadFromJsonAsync<JsonElement>(ct);token=body.GetProperty("token").GetString()!;socket.Options.SetRequestHeader("Authorization","Bearer "+token);
    }
    socket.Options.KeepAliveInterval=TimeSpan.FromSeconds(20);
-   var address=new UriBuilder(origin){Scheme=origin.Scheme=="https"?"wss":"ws",Path="/ws"};wire=new Wire(socket);
+   var address=new UriBuilder(origin){Scheme=origin.Scheme=="https"?"wss":"ws",Path="/ws"};
    // The linked source bounds the connect to 20 seconds while still honouring a session-wide
    // cancel.
    using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct)){timeout.CancelAfter(TimeSpan.FromSeconds(20));await socket.ConnectAsync(address.Uri,timeout.Token);}
