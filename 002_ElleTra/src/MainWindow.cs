@@ -29,7 +29,7 @@ sealed class MainWindow : Form
  {
   Text="ElleTra · Asistencia técnica"; Size=new Size(610,940); MinimumSize=new Size(555,800); StartPosition=FormStartPosition.CenterScreen; Font=new("Segoe UI",10); BackColor=Color.White;
   Panel top=new(){Dock=DockStyle.Top,Height=90,Padding=new Padding(20),BackColor=Color.FromArgb(242,247,244)};
-  using(var logo=GetType().Assembly.GetManifestResourceStream("lanlenor-logo")) if(logo is not null) top.Controls.Add(new PictureBox{Image=new Bitmap(logo),SizeMode=PictureBoxSizeMode.Zoom,Size=new Size(65,60),Location=new Point(20,14)});
+  var logo=GetType().Assembly.GetManifestResourceStream("lanlenor-logo");if(logo is not null) top.Controls.Add(new PictureBox{Image=new Bitmap(logo),SizeMode=PictureBoxSizeMode.Zoom,Size=new Size(65,60),Location=new Point(20,14)});
   top.Controls.Add(new Label{Text="ElleTra",AutoSize=true,Font=new("Segoe UI",20,FontStyle.Bold),ForeColor=Blue,Location=new Point(100,14)});
   FlowLayoutPanel servers=new(){Dock=DockStyle.Top,Height=90,FlowDirection=FlowDirection.TopDown,Padding=new Padding(20,10,20,8),WrapContents=false};
   servers.Controls.Add(new Label{Text="Servidor de LANLENOR (dirección HTTPS)",AutoSize=true}); server.Width=470; server.PlaceholderText=DefaultServer; server.Text=ReadServer(); servers.Controls.Add(server);
