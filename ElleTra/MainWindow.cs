@@ -48,7 +48,7 @@ sealed class MainWindow : Form
   first.Controls.Add(copy);
   var requestPanel=new FlowLayoutPanel{FlowDirection=FlowDirection.TopDown,AutoSize=true,WrapContents=false};requestPanel.Controls.Add(requester);requestPanel.Controls.Add(allowControl);
   var authorize=new Button{Text="Autorizar sesión",Width=400,Height=40};Style(authorize);authorize.Click+=async(_,_)=>await Authorize();
-  var deny=new Button{Text="Rechazar",Width=400,Height=35};deny.Click+=async(_,_)=>{if(wire!=null){try{await wire.Json(new("deny",null,null,null,null,null,false));}catch{}}End(true);};
+  var deny=new Button{Text="Rechazar",Width=400,Height=35};deny.Click+=async(_,_)=>{if(wire!=null){try{await wire.Json(new("deny"));}catch{}}End(true);};
   requestPanel.Controls.Add(authorize);requestPanel.Controls.Add(deny);consent.Controls.Add(requestPanel);consent.Width=440;first.Controls.Add(consent);
   var second=Column(technician);
   AddText(second,"Conecta con tu cliente.",17,true);AddText(second,"Usa tu cuenta del servidor LANLENOR y los datos temporales que te facilite el cliente.",10);
@@ -108,10 +108,10 @@ sealed class MainWindow : Form
     // eight groups of four, for example "0A1B-2C3D-…".
     secret=Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));bounds=Screen.AllScreens[monitor.SelectedIndex].Bounds;
     // The secret never leaves this machine; the server only receives the proof derived from it.
-    await wire.Json(new("register",null,Wire.Proof(secret),null,null,null,false),ct);
+    await wire.Json(new("register",Proof:Wire.Proof(secret)),ct);
    }
    else
-   {secret=Wire.NormalizeSecret(enteredCode);await wire.Json(new("join",enteredId,Wire.Proof(secret),crypto.PublicKey,null,null,false),ct);}
+   {secret=Wire.NormalizeSecret(enteredCode);await wire.Json(new("join",enteredId,Wire.Proof(secret),crypto.PublicKey),ct);}
    // Listen is not awaited, so BeginSession returns while receiving continues on the UI context.
    SetStatus(host?"Preparando ID y clave…":"Esperando autorización del cliente…");Listen(ct);
   }
@@ -125,7 +125,7 @@ sealed class MainWindow : Form
   if(wire==null||crypto==null||publicKey==""||granted)return;
   // Keys are established before "grant" is sent, and capture starts only after that, so no frame
   // leaves before the viewer can decrypt it.
-  try{crypto.Establish(publicKey,secret,true);control=allowControl.Checked;granted=true;consent.Visible=false;await wire.Json(new("grant",null,null,crypto.PublicKey,null,null,control),lifetime!.Token);SetStatus(control?"SESIÓN ACTIVA · El técnico puede ver y controlar esta pantalla. Pulsa Finalizar para revocar.":"SESIÓN ACTIVA · Solo visualización. Pulsa Finalizar para revocar.");captureTask=CaptureLoop(lifetime!.Token);}
+  try{crypto.Establish(publicKey,secret,true);control=allowControl.Checked;granted=true;consent.Visible=false;await wire.Json(new("grant",PublicKey:crypto.PublicKey,Control:control),lifetime!.Token);SetStatus(control?"SESIÓN ACTIVA · El técnico puede ver y controlar esta pantalla. Pulsa Finalizar para revocar.":"SESIÓN ACTIVA · Solo visualización. Pulsa Finalizar para revocar.");captureTask=CaptureLoop(lifetime!.Token);}
   catch{SetStatus("No se pudo autorizar la sesión.");End(false);}
  }
  async Task CaptureLoop(CancellationToken ct)

@@ -17,7 +17,7 @@ async Task Input(string type,MouseEventArgs e,bool down=false){if(!input.Checked
 // Coordinates are normalized to 0..1 over the letterboxed image shown by Zoom mode, e.g. a
 // 2000x1000 image in a 1000x600 canvas scales by 0.5 to 1000x500, leaving 50-pixel bars above and
 // below.
-double x=(e.X-(canvas.Width-w)/2)/w,y=(e.Y-(canvas.Height-h)/2)/h;if(x<0||x>1||y<0||y>1){if(type=="button"&&!down)await Safe(new RemoteInput("release",0,0,0,false,0,0));return;}
+double x=(e.X-(canvas.Width-w)/2)/w,y=(e.Y-(canvas.Height-h)/2)/h;if(x<0||x>1||y<0||y>1){if(type=="button"&&!down)await Safe(new RemoteInput("release"));return;}
 await Safe(new RemoteInput(type,x,y,0,down,e.Button==MouseButtons.Left?1:(e.Button==MouseButtons.Right?2:3),e.Delta));}
 /// <summary>
 /// Any send failure turns off input forwarding instead of propagating from async event handlers.
@@ -35,10 +35,10 @@ canvas.MouseUp+=async(_,e)=>await Input("button",e);
 // Moves are throttled to one per 45 ms of TickCount64.
 canvas.MouseMove+=async(_,e)=>{if(Environment.TickCount64-lastMove<45)return;lastMove=Environment.TickCount64;await Input("move",e);};
 canvas.MouseWheel+=async(_,e)=>await Input("wheel",e);
-KeyDown+=async(_,e)=>{if(!input.Checked||!canvas.Focused)return;e.Handled=e.SuppressKeyPress=true;await Safe(new RemoteInput("key",0,0,(int)e.KeyCode,true,0,0));};
-KeyUp+=async(_,e)=>{if(!input.Checked||!canvas.Focused)return;e.Handled=e.SuppressKeyPress=true;await Safe(new RemoteInput("key",0,0,(int)e.KeyCode,false,0,0));};
+KeyDown+=async(_,e)=>{if(!input.Checked||!canvas.Focused)return;e.Handled=e.SuppressKeyPress=true;await Safe(new RemoteInput("key",Key:(int)e.KeyCode,Down:true));};
+KeyUp+=async(_,e)=>{if(!input.Checked||!canvas.Focused)return;e.Handled=e.SuppressKeyPress=true;await Safe(new RemoteInput("key",Key:(int)e.KeyCode));};
 // Losing focus releases all held remote input so keys or buttons do not stay pressed.
-Deactivate+=async(_,_)=>await Safe(new RemoteInput("release",0,0,0,false,0,0));
-input.CheckedChanged+=async(_,_)=>{if(!input.Checked)await Safe(new RemoteInput("release",0,0,0,false,0,0));};
+Deactivate+=async(_,_)=>await Safe(new RemoteInput("release"));
+input.CheckedChanged+=async(_,_)=>{if(!input.Checked)await Safe(new RemoteInput("release"));};
 FormClosed+=(_,_)=>{canvas.Image?.Dispose();stop();};}
 }
