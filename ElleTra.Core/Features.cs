@@ -8,7 +8,7 @@ namespace ElleTra;
 /// </summary>
 public static class Features
 {
-    static readonly string[] Known = ["chat-v1", Monitors.Capability];
+    static readonly string[] Known = [Chat.Capability, Monitors.Capability];
 
     public static string? Join(params string?[] names)
     {

@@ -108,7 +108,7 @@ public sealed partial class HostConnection : IDisposable
                         var (kind, payload) = secure.Unprotect(packet.Data);
                         // Kind 2 is chat, 3 is monitors, 1 is input; any other kind aborts the
                         // whole link.
-                        if (kind == 2)
+                        if (kind == Chat.Kind)
                         {
                             if (chat is not null)
                             {
@@ -119,7 +119,7 @@ public sealed partial class HostConnection : IDisposable
                                 else if (chatMessage?.Type == "chat" && viewerChat && chatIn.Allow() && Chat.Clean(chatMessage.Text) is { } line) chat(line);
                             }
                         }
-                        else if (kind == 3)
+                        else if (kind == Monitors.Kind)
                         {
                             if (monitors is not null && selectMonitor is not null)
                             {
@@ -167,9 +167,9 @@ public sealed partial class HostConnection : IDisposable
                         control = message.Control && canControl();
                         sharing = CancellationTokenSource.CreateLinkedTokenSource(ct);
                         changed(message with { Type = "connected", Control = control });
-                        // Null capability entries are presumably dropped by Features.Join, so only
-                        // features with a local handler are offered.
-                        var grant = new Message("grant", PublicKey: secure.PublicKey, Text: "input-atomic-v2", Capabilities: Features.Join(new[] { chat is null ? null : "chat-v1", monitors is not null && selectMonitor is not null ? "monitors-v1" : null }), Control: control, Reference: reference, Version: AppVersion.Current);
+                        // Features.Join drops the null entries, so only the features with a local
+                        // handler are offered.
+                        var grant = new Message("grant", PublicKey: secure.PublicKey, Text: "input-atomic-v2", Capabilities: Features.Join(chat is null ? null : Chat.Capability, monitors is not null && selectMonitor is not null ? Monitors.Capability : null), Control: control, Reference: reference, Version: AppVersion.Current);
                         await active.Json(grant, ct);
                         // Frames runs on the session token, so StopSharing can cancel it and wait
                         // for it.
@@ -254,7 +254,7 @@ public sealed partial class HostConnection : IDisposable
             if (changed || selected != shown) selectMonitor(shown);
             lastList = list;
             // At most 16 monitors are sent; shown may still be an index beyond the ones sent.
-            await SendSecure(active, channel, 3, Monitors.Encode(new("list", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(list, 16)), shown, fallback)), ct);
+            await SendSecure(active, channel, Monitors.Kind, Monitors.Encode(new("list", list.Take(Monitors.Max).ToArray(), shown, fallback)), ct);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex) when (ex is not OutOfMemoryException)
@@ -272,7 +272,7 @@ public sealed partial class HostConnection : IDisposable
         if (chat is null || !viewerChat || active is null || channel is null || sharing is null
             || token.IsCancellationRequested || Chat.Clean(text) is not { } line
             || !chatOut.Allow()) return false;
-        try { await SendSecure(active, channel, 2, Chat.Encode(new("chat", line)), token); return true; }
+        try { await SendSecure(active, channel, Chat.Kind, Chat.Encode(new("chat", line)), token); return true; }
         catch { return false; }
     }
 
