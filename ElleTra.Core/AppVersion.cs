@@ -12,9 +12,8 @@ public static class AppVersion
 
     public static string Of(Assembly assembly)
     {
-        string value = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        string release = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? assembly.GetName().Version?.ToString() ?? "";
-        var release = value;
         var metadata = release.IndexOf('+');
         // Build metadata after '+', such as a commit hash, is removed: "1.4.0+abc" becomes
         // "1.4.0".

@@ -33,7 +33,7 @@ public static class Chat
         return clean.Length == 0 ? null : clean;
     }
 
-    public static byte[]? Encode(ChatMessage message) => JsonSerializer.SerializeToUtf8Bytes(message);
+    public static byte[] Encode(ChatMessage message) => JsonSerializer.SerializeToUtf8Bytes(message);
 
     /// <summary>Devuelve null si el mensaje está vacío, pasa de 8192 bytes o no es JSON válido.</summary>
     public static ChatMessage? Decode(byte[] data)

@@ -36,12 +36,11 @@ public sealed class SecureSession : IDisposable
         if (sendKey is null) throw new InvalidOperationException();
         // Layout: 8-byte counter, 12-byte nonce (4-byte prefix plus the counter), 16-byte tag,
         // then the encrypted kind byte and data.
-        var packet = new byte[36 + data.Length];
+        var packet = new byte[37 + data.Length];
         BinaryPrimitives.WriteUInt64BigEndian(packet, ++sent);
         prefix.CopyTo(packet, 8);
         BinaryPrimitives.WriteUInt64BigEndian(packet.AsSpan(12), sent);
         var plain = new byte[data.Length + 1]; plain[0] = kind; data.CopyTo(plain, 1);
-        Array.Resize(ref packet, 37 + data.Length);
         using var gcm = new AesGcm(sendKey, 16);
         // The plain counter is passed as associated data, so it is authenticated without being
         // encrypted.
