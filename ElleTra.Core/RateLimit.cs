@@ -1,7 +1,3 @@
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace ElleTra;
 
 /// <summary>

@@ -1,7 +1,5 @@
-using System.Net.WebSockets;
 using System.Linq;
 using System.Text.Json;
-using System.Security.Cryptography;
 
 namespace ElleTra;
 

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Drawing.Imaging;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.Json;
